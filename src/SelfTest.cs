@@ -17,13 +17,14 @@ public static void Run(string folder){
  Func<Entry,string> earlier=e=>"Früherer Patch "+e.episodio;
  Action<string,Func<Entry,bool>> check=(what,ok)=>{foreach(var e in entries)if(!ok(e)||Engine.FileHash(Path.Combine(root,e.cartella,"Pack",e.originale))!=e.originale_sha256)throw new Exception("Selbsttest fehlgeschlagen: "+what+", Episode "+e.episodio+".");};
  // A failure at the last index leaves four applied entries for the restore path to undo.
- Action fail=()=>{try{Engine.Install(root,entries,data.Item2,s=>{},entries.Length-1);}catch(IOException){return;}throw new Exception("Selbsttest fehlgeschlagen: der simulierte Fehler hat die Installation nicht abgebrochen.");};
+ Func<int,string> install=i=>Engine.Install(root,entries,data.Item2,s=>{},i);
+ Action fail=()=>{try{install(entries.Length-1);}catch(IOException){return;}throw new Exception("Selbsttest fehlgeschlagen: der simulierte Fehler hat die Installation nicht abgebrochen.");};
  Func<Entry,bool> installed=e=>string.Equals(Engine.FileHash(patch(e)),e.sha256,StringComparison.OrdinalIgnoreCase);
  fail();check("Wiederherstellung ohne vorherigen Patch",e=>!File.Exists(patch(e))&&Directory.GetFiles(Path.GetDirectoryName(patch(e)),".MIS-*.tmp").Length==0);
- Engine.Install(root,entries,data.Item2,s=>{},-1);check("Installation",installed);
+ install(-1);check("Installation",installed);
  foreach(var e in entries)File.WriteAllText(patch(e),earlier(e));
  fail();check("Wiederherstellung aus den Sicherungen",e=>File.ReadAllText(patch(e))==earlier(e));
- var msg=Engine.Install(root,entries,data.Item2,s=>{},-1);var backup=msg.Substring(msg.LastIndexOf("Patches: ")+9);
+ var msg=install(-1);var backup=msg.Substring(msg.LastIndexOf("Patches: ")+9);
  check("Sicherung des vorherigen Patches",e=>installed(e)&&File.ReadAllText(Path.Combine(backup,e.episodio.ToString(),e.file))==earlier(e)&&File.Exists(Path.Combine(backup,"WIEDERHERSTELLUNG.txt")));
  Directory.Delete(root,true);
 }

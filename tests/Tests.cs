@@ -15,11 +15,11 @@ static string Scratch(){return Path.Combine(Path.GetTempPath(),"mis-test-"+Guid.
 /// </summary>
 static string Game(){var dst=Scratch();var src=Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"../../../../stubs/game"));
  foreach(var f in Directory.GetFiles(src,"*",SearchOption.AllDirectories)){var t=dst+f.Substring(src.Length);Directory.CreateDirectory(Path.GetDirectoryName(t));File.Copy(f,t);}return dst;}
-static void Install(string game,Tuple<Entry[],System.Collections.Generic.Dictionary<int,byte[]>> data){Engine.Install(game,data.Item1,data.Item2,s=>{},-1);}
+static string Install(string game,Tuple<Entry[],System.Collections.Generic.Dictionary<int,byte[]>> data){return Engine.Install(game,data.Item1,data.Item2,s=>{},-1);}
 [Fact]public void InstallPatchesEveryEpisodeAndBacksUpTheEarlierPatch(){
  var game=Game();var data=Program.Load();Install(game,data);
  foreach(var e in data.Item1){var pack=Path.Combine(game,e.cartella,"Pack");Assert.Equal(e.sha256,Engine.FileHash(Path.Combine(pack,e.file)),Hex);Assert.Equal(e.originale_sha256,Engine.FileHash(Path.Combine(pack,e.originale)),Hex);}
- var msg=Engine.Install(game,data.Item1,data.Item2,s=>{},-1);var backup=Directory.GetDirectories(Path.Combine(game,"Backup-Traduzioni-MIS")).Single();
+ var msg=Install(game,data);var backup=Directory.GetDirectories(Path.Combine(game,"Backup-Traduzioni-MIS")).Single();
  Assert.Contains(backup,msg);Assert.True(File.Exists(Path.Combine(backup,"WIEDERHERSTELLUNG.txt")));
  foreach(var e in data.Item1)Assert.Equal(e.sha256,Engine.FileHash(Path.Combine(backup,e.episodio.ToString(),e.file)),Hex);
 }
