@@ -55,7 +55,7 @@ public static string Install(string root,Entry[] entries,Dictionary<int,byte[]> 
  if(File.Exists(direct))hits.Add(direct);else Find(root,e.originale,4,hits);
  if(hits.Count!=1)throw new IOException("Episode "+e.episodio+": "+(hits.Count==0?"nicht gefunden":"mehrere Kopien gefunden; bitte einen genaueren Ordner auswählen")+".");
  var dir=Path.GetDirectoryName(Path.GetFullPath(hits[0]));SafeDirectory(dir);
- if(!dir.StartsWith(root,StringComparison.OrdinalIgnoreCase))throw new IOException("Pfad liegt außerhalb des ausgewählten Ordners.");
+ if(!(dir+Path.DirectorySeparatorChar).StartsWith(root,StringComparison.OrdinalIgnoreCase))throw new IOException("Pfad liegt außerhalb des ausgewählten Ordners.");
  if(!Equal(FileHash(hits[0]),e.originale_sha256))throw new IOException("Episode "+e.episodio+": inkompatible Version; keine Dateien geändert.");
  if(!payload.ContainsKey(e.episodio)||!Equal(Hash(payload[e.episodio]),e.sha256))throw new IOException("Beschädigte Patchdaten: "+e.episodio);
  var target=Path.Combine(dir,e.file);if(File.Exists(target)&&(File.GetAttributes(target)&FileAttributes.ReparsePoint)!=0)throw new IOException("Verknüpfte Patchdatei wird nicht unterstützt.");

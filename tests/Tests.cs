@@ -22,6 +22,9 @@ static string Install(string game,Tuple<Entry[],System.Collections.Generic.Dicti
  var msg=Install(game,data);var backup=Directory.GetDirectories(Path.Combine(game,"Backup-Traduzioni-MIS")).Single();
  Assert.Contains(backup,msg);Assert.True(File.Exists(Path.Combine(backup,"WIEDERHERSTELLUNG.txt")));
  foreach(var e in data.Item1)Assert.Equal(e.sha256,Engine.FileHash(Path.Combine(backup,e.episodio.ToString(),e.file)),Hex);
+ // An archive that lies in the selected folder itself is inside it.
+ game=Game();var first=data.Item1[0];File.Move(Path.Combine(game,first.cartella,"Pack",first.originale),Path.Combine(game,first.originale));Install(game,data);
+ Assert.Equal(first.sha256,Engine.FileHash(Path.Combine(game,first.file)),Hex);
 }
 [Fact]public void InstallRefusesAChangedOriginalOrASecondCopyAndWritesNothing(){
  var data=Program.Load();var e=data.Item1[2];
