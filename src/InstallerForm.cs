@@ -16,10 +16,10 @@ TextBox output = new TextBox();
 Button browse = new Button();
 Button install = new Button();
 public InstallerForm(){
- Icon = Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath);
+ Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
  Text="Tales of Monkey Island — Deutscher Sprachpatch"; ClientSize=new Size(860,800); MinimumSize=new Size(800,780); StartPosition=FormStartPosition.CenterScreen;
  Font=new Font("Segoe UI",9.5f);
- AutoScaleMode=System.Windows.Forms.AutoScaleMode.Dpi;
+ AutoScaleMode=AutoScaleMode.Dpi;
  var p=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=9,Padding=new Padding(20)};
  // Row heights in pixels for the nine rows; the single 0 marks the log row, which takes all
  // remaining space as 100 percent.
