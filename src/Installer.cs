@@ -1,12 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
-using System.Windows.Forms;
-using System.Drawing.Imaging;
-using System.Web.Script.Serialization;
 
 /// <summary>
 /// Field names must match the keys in manifest.json, because JavaScriptSerializer binds them by

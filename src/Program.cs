@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Drawing.Imaging;
-using System.Linq;
 using System.Web.Script.Serialization;
 
 public static class Program{
