@@ -14,7 +14,7 @@ public class Entry{public int episodio;public string cartella,file,sha256,origin
 /// version is backed up. Applied records that the swap happened, so only those targets are rolled
 /// back.
 /// </summary>
-public class Plan{public Entry E;public string Target,Backup,Stage;public byte[] Bytes;public bool Existed,Applied;}
+public class Plan{public Entry Entry;public string Target,Backup,Stage;public byte[] Bytes;public bool Existed,Applied;}
 public static class Engine{
 /// <summary>
 /// Returns uppercase hex without dashes; comparisons go through Equal, which ignores case.
@@ -55,21 +55,21 @@ public static string Install(string root,Entry[] entries,Dictionary<int,byte[]> 
  if(!Equal(FileHash(hits[0]),e.originale_sha256))throw new IOException("Episode "+e.episodio+": inkompatible Version; keine Dateien geändert.");
  if(!payload.ContainsKey(e.episodio)||!Equal(Hash(payload[e.episodio]),e.sha256))throw new IOException("Beschädigte Patchdaten: "+e.episodio);
  var target=Path.Combine(dir,e.file);if(File.Exists(target)&&(File.GetAttributes(target)&FileAttributes.ReparsePoint)!=0)throw new IOException("Verknüpfte Patchdatei wird nicht unterstützt.");
- plans.Add(new Plan{E=e,Target=target,Bytes=payload[e.episodio],Existed=File.Exists(target),Backup=Path.Combine(backup,e.episodio.ToString(),e.file),Stage=Path.Combine(dir,".MIS-"+Guid.NewGuid().ToString("N")+".tmp")});log("Überprüfte Episode "+e.episodio+" — "+e.cartella);
+ plans.Add(new Plan{Entry=e,Target=target,Bytes=payload[e.episodio],Existed=File.Exists(target),Backup=Path.Combine(backup,e.episodio.ToString(),e.file),Stage=Path.Combine(dir,".MIS-"+Guid.NewGuid().ToString("N")+".tmp")});log("Überprüfte Episode "+e.episodio+" — "+e.cartella);
  }
  try{
   // CreateNew fails if the staging name already exists instead of overwriting it. Each staged copy
   // is hashed again after it is written.
   foreach(var p in plans){using(var s=new FileStream(p.Stage,FileMode.CreateNew,FileAccess.Write))s.Write(p.Bytes,0,p.Bytes.Length);
-   if(!Equal(FileHash(p.Stage),p.E.sha256))throw new IOException("Überprüfung der temporären Kopie fehlgeschlagen.");}
+   if(!Equal(FileHash(p.Stage),p.Entry.sha256))throw new IOException("Überprüfung der temporären Kopie fehlgeschlagen.");}
   // failAt makes an install fail at that index to exercise the restore path.
   for(int i=0;i<plans.Count;i++){var p=plans[i];if(i==failAt)throw new IOException("Simulierter Fehler zur Überprüfung der Wiederherstellung.");
    // File.Replace swaps the file and keeps the earlier patch as the backup. The temporary file
    // lives in the target folder, so Move stays on the same volume.
    if(p.Existed){Directory.CreateDirectory(Path.GetDirectoryName(p.Backup));File.Replace(p.Stage,p.Target,p.Backup);}else File.Move(p.Stage,p.Target);
    p.Applied=true;
-   if(!Equal(FileHash(p.Target),p.E.sha256))throw new IOException("Abschließende Überprüfung fehlgeschlagen.");
-   log("Aktualisierte Episode "+p.E.episodio);}
+   if(!Equal(FileHash(p.Target),p.Entry.sha256))throw new IOException("Abschließende Überprüfung fehlgeschlagen.");
+   log("Aktualisierte Episode "+p.Entry.episodio);}
  }catch(Exception ex){var restore=new List<string>();
   // Rolls back in reverse order, and only the applied entries. Restore errors are collected so the
   // rest can still be attempted, then reported.
