@@ -1,11 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
 using Xunit;
 
 /// <summary>
-/// One test a job through the program's own code, and the install rules that the jobs rest on.
+/// Install, refusal, preview and self-test through the program's own code.
 /// </summary>
 public class Tests{
 static readonly StringComparer Hex=StringComparer.OrdinalIgnoreCase;
@@ -15,7 +16,7 @@ static string Scratch(){return Path.Combine(Path.GetTempPath(),"mis-test-"+Guid.
 /// </summary>
 static string Game(){var dst=Scratch();var src=Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"../../../../stubs/game"));
  foreach(var f in Directory.GetFiles(src,"*",SearchOption.AllDirectories)){var t=dst+f.Substring(src.Length);Directory.CreateDirectory(Path.GetDirectoryName(t));File.Copy(f,t);}return dst;}
-static string Install(string game,Tuple<Entry[],System.Collections.Generic.Dictionary<int,byte[]>> data){return Engine.Install(game,data.Item1,data.Item2,s=>{},-1);}
+static string Install(string game,Tuple<Entry[],Dictionary<int,byte[]>> data){return Engine.Install(game,data.Item1,data.Item2,s=>{},-1);}
 [Fact]public void InstallPatchesEveryEpisodeAndBacksUpTheEarlierPatch(){
  var game=Game();var data=Program.Load();Install(game,data);
  foreach(var e in data.Item1){var pack=Path.Combine(game,e.cartella,"Pack");Assert.Equal(e.sha256,Engine.FileHash(Path.Combine(pack,e.file)),Hex);Assert.Equal(e.originale_sha256,Engine.FileHash(Path.Combine(pack,e.originale)),Hex);}
